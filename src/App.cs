@@ -198,7 +198,7 @@ namespace ObneNix {
 		void Fill(List<Act> acts) {
 			lv.BeginUpdate(); lv.Items.Clear();
 			foreach (var a in acts.Take(5000)) {
-				var it = new ListViewItem(new[] { a.Kind == Kind.Add ? "＋ 新しい" : a.Kind == Kind.Update ? "↻ 上書き" : "－ 消す", a.Rel, a.Kind == Kind.Delete ? "" : Logic.Bytes(a.Size) });
+				var it = new ListViewItem(new[] { a.Kind == Kind.New ? "＋ 新しい" : a.Kind == Kind.Update ? "↻ 上書き" : "－ 消す", a.Rel, a.Kind == Kind.Delete ? "" : Logic.Bytes(a.Size) });
 				it.ForeColor = a.Kind == Kind.Delete ? Color.FromArgb(180, 50, 40) : a.Kind == Kind.Update ? Color.FromArgb(160, 95, 0) : Color.FromArgb(30, 110, 50);
 				lv.Items.Add(it);
 			}

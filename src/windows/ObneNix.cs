@@ -48,13 +48,13 @@ namespace ObneNix {
                 Entry o;
                 if (mode != Mode.Snapshot && d.TryGetValue(e.Rel, out o)) {
                     if (Same(e, o)) continue;
-                    if (mode != Mode.Refresh && e.Time <= o.Time.AddSeconds(2)) continue;
+                    if (mode != Mode.Mirror && e.Time <= o.Time.AddSeconds(2)) continue;
                     acts.Add(new Act { Kind = Kind.Update, Rel = e.Rel, Size = e.Size });
                 } else {
                     acts.Add(new Act { Kind = Kind.New, Rel = e.Rel, Size = e.Size });
                 }
             }
-            if (mode == Mode.Refresh)
+            if (mode == Mode.Mirror)
                 foreach (var e in d.Values)
                     if (!done.Contains(e.Rel)) acts.Add(new Act { Kind = Kind.Delete, Rel = e.Rel, Size = e.Size });
 
@@ -69,7 +69,7 @@ namespace ObneNix {
                     "^" + Regex.Escape(p).Replace("\\*", ".*").Replace("\\?", ".") + "$",
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 .ToList();
-            return rel => rel.Split('\\').Any(part => pats.Any(r => r.IsMatch(part)));
+            return rel => rel.Split(Path.DirectorySeparatorChar).Any(part => pats.Any(r => r.IsMatch(part)));
         }
 
         /// <summary>退避名に使う時刻</summary>
@@ -101,7 +101,7 @@ namespace ObneNix {
         /// <summary>元と先の組が写せる組か。空なら良い</summary>
         public static string Problem(string src, string dst) {
             if (string.IsNullOrWhiteSpace(src) || string.IsNullOrWhiteSpace(dst)) return "元と先のフォルダを選んでください";
-            string s = src.TrimEnd('\\') + "\\", d = dst.TrimEnd('\\') + "\\";
+            char sep = Path.DirectorySeparatorChar; string s = src.TrimEnd(sep) + sep, d = dst.TrimEnd(sep) + sep;
             if (string.Equals(s, d, StringComparison.OrdinalIgnoreCase)) return "元と先が同じフォルダです";
             if (d.StartsWith(s, StringComparison.OrdinalIgnoreCase)) return "先が元の中にあります（元の中に写し続けてしまいます）";
             if (s.StartsWith(d, StringComparison.OrdinalIgnoreCase)) return "元が先の中にあります（同じにすると元が消えます）";
@@ -110,7 +110,7 @@ namespace ObneNix {
 
         /// <summary>長いパスの前置（\\?\＝260文字を超える深いフォルダ）</summary>
         public static string Long(string p) {
-            if (p.StartsWith(@"\\?\")) return p;
+            if (Path.DirectorySeparatorChar == '/' || p.StartsWith(@"\\?\")) return p;
             if (p.StartsWith(@"\\")) return @"\\?\UNC\" + p.Substring(2);
             return @"\\?\" + p;
         }
@@ -177,13 +177,13 @@ namespace ObneNix {
 
             // 新しい・変更・同じ・除外・長いパス・余り
             W(Path.Combine(srcDir, "新.txt"), "new", 5);
-            W(Path.Combine(srcDir, "sub\\変更.txt"), "changed!", 5);
+            W(Path.Combine(srcDir, "sub", "変更.txt"), "changed!", 5);
             W(Path.Combine(srcDir, "同じ.txt"), "same", 60);
             W(Path.Combine(srcDir, "Thumbs.db"), "x", 5);
-            W(Path.Combine(srcDir, "深い\\" + new string('あ', 120) + "\\" + new string('い', 120) + ".txt"), "long", 5);
-            W(Path.Combine(dstDir, "sub\\変更.txt"), "old", 120);
+            W(Path.Combine(srcDir, "深い", new string('あ', 80), new string('う', 80), new string('い', 80) + ".txt"), "long", 5);
+            W(Path.Combine(dstDir, "sub", "変更.txt"), "old", 120);
             W(Path.Combine(dstDir, "同じ.txt"), "same", 60);
-            W(Path.Combine(dstDir, "余り\\消える.txt"), "extra", 120);
+            W(Path.Combine(dstDir, "余り", "消える.txt"), "extra", 120);
 
             App.ConfPath = Path.Combine(root, "conf.txt");
             var app = new App { StartPosition = FormStartPosition.Manual, Location = new Point(-5000, -5000), ShowInTaskbar = false, Confirm = false };
@@ -216,15 +216,15 @@ namespace ObneNix {
             app.Execute(j);
             Wait(app, () => res != null);
             ok(res != null && res.Done == 4 && res.Errors.Count == 0, "実行 4件（" + app.status.Text + "）");
-            ok(File.ReadAllText(Path.Combine(dstDir, "sub\\変更.txt")) == "changed!"
+            ok(File.ReadAllText(Path.Combine(dstDir, "sub", "変更.txt")) == "changed!"
                 && File.Exists(Path.Combine(dstDir, "新.txt")), "先が元と同じに");
-            ok(File.Exists(Logic.Long(Path.Combine(dstDir, "深い\\" + new string('あ', 120) + "\\" + new string('い', 120) + ".txt"))),
+            ok(File.Exists(Logic.Long(Path.Combine(dstDir, "深い", new string('あ', 80), new string('う', 80), new string('い', 80) + ".txt"))),
                 "260文字を超える長いパスも写す");
             ok(!File.Exists(Path.Combine(dstDir, "Thumbs.db")), "Thumbs.db は写さない");
             ok(!Directory.Exists(Path.Combine(dstDir, "余り")), "消したファイルの空フォルダも片付く");
             ok(res.BackupDir != null
-                && File.ReadAllText(Path.Combine(res.BackupDir, "sub\\変更.txt")) == "old"
-                && File.Exists(Path.Combine(res.BackupDir, "余り\\消える.txt")),
+                && File.ReadAllText(Path.Combine(res.BackupDir, "sub", "変更.txt")) == "old"
+                && File.Exists(Path.Combine(res.BackupDir, "余り", "消える.txt")),
                 "上書き・消した物は退避フォルダに");
 
             // もう一度調べると変わった物はない
@@ -236,8 +236,8 @@ namespace ObneNix {
             // 前回を元に戻す
             var undone = app.UndoLast();
             ok(undone == 4
-                && File.ReadAllText(Path.Combine(dstDir, "sub\\変更.txt")) == "old"
-                && File.Exists(Path.Combine(dstDir, "余り\\消える.txt"))
+                && File.ReadAllText(Path.Combine(dstDir, "sub", "変更.txt")) == "old"
+                && File.Exists(Path.Combine(dstDir, "余り", "消える.txt"))
                 && !File.Exists(Path.Combine(dstDir, "新.txt")),
                 "前回を元に戻す（" + app.status.Text + "）");
             ok(!Directory.Exists(res.BackupDir), "戻したら退避は片付く");
