@@ -287,6 +287,29 @@ namespace ObneNix {
             ok(Logic.Load(File.ReadAllText(App.ConfPath)).Single().Dst == dstDir, "設定を保存");
             ok(App.Serial(dstDir).Length == 8, "ドライブの番号を読む（" + App.Serial(dstDir) + "）");
 
+            // 自動: ドライブが挿されたら、前回から10分を過ぎた自動のやることを聞かずに実行する
+            app.auto.Checked = true; j.Last = DateTime.Now.AddMinutes(-11);
+            W(Path.Combine(srcDir, "新.txt"), "auto", 0);
+            res = null; app.AutoRun();
+            Wait(app, () => res != null);
+            ok(res != null && File.ReadAllText(Path.Combine(dstDir, "新.txt")) == "auto" && (DateTime.Now - j.Last).TotalMinutes < 1, "自動で実行（" + app.status.Text + "）");
+            var autoStatus = app.status.Text; app.AutoRun();
+            ok(app.status.Text == autoStatus, "自動: すぐにもう一度挿しても動かない");
+
+            // 自動: 消す物が多い回は実行しない
+            for (int i = 0; i < 21; i++) W(Path.Combine(dstDir, "多い", i + ".txt"), "x", 5);
+            j.Last = DateTime.Now.AddMinutes(-11); res = null; app.AutoRun();
+            Wait(app, () => app.status.Text.Contains("多いので") || res != null);
+            ok(app.status.Text.Contains("多いので") && Directory.GetFiles(Path.Combine(dstDir, "多い")).Length == 21, "自動: 消す物が多いと実行しない（" + app.status.Text + "）");
+
+            // 除く: 書き足したパターンは下のフォルダにも効き、既定のパターンも効いたまま
+            W(Path.Combine(srcDir, "sub", "記録.log"), "log", 5); W(Path.Combine(srcDir, "sub", "Thumbs.db"), "x", 5);
+            app.excl.Text = "*.log";
+            app.Check(app.Cur(), null);
+            Wait(app, () => app.plan != null);
+            ok(app.plan != null && !app.plan.Any(x => x.Rel.EndsWith(".log") || x.Rel.EndsWith("Thumbs.db")), "除く: *.log と Thumbs.db は下のフォルダでも写さない");
+            app.excl.Text = "";
+
             Console.WriteLine("メモリ " + Process.GetCurrentProcess().WorkingSet64 / 1048576 + " MB");
 
             // 実画面を作ったまま画像にする
