@@ -108,7 +108,7 @@ namespace ObneNix {
 			check.Click += (o, e) => { if (cts != null) cts.Cancel(); else Check(Cur(), null); };
 			run.Click += (o, e) => { if (cts != null) cts.Cancel(); else { var j = Cur(); if (plan != null && planFor == j) Execute(j); } };
 			undo.Click += (o, e) => UndoLast();
-			openBk.Click += (o, e) => { var j = Cur(); if (j == null) return; var d = Path.Combine(j.Dst, "_neko退避"); if (Directory.Exists(d)) Process.Start("explorer.exe", "\"" + d + "\""); else status.Text = "まだ退避した物はありません"; };
+			openBk.Click += (o, e) => { var j = Cur(); if (j == null) return; var d = Path.Combine(j.Dst, Logic.BackupDir); if (Directory.Exists(d)) Process.Start("explorer.exe", "\"" + d + "\""); else status.Text = "まだ退避した物はありません"; };
 			// ドラッグは「上(元)/下(先)」どちらか近い方へ
 			DragEnter += (o, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
 			DragDrop += (o, e) => { var p = ((string[])e.Data.GetData(DataFormats.FileDrop))[0]; if (!Directory.Exists(p)) return; var y = PointToClient(new Point(e.X, e.Y)).Y; (y > dst.Parent.Top + dst.Top - 4 && string.IsNullOrEmpty(dst.Text) || src.Text.Length > 0 ? dst : src).Text = p; };

@@ -73,7 +73,7 @@ namespace ObneNix
             RunResult res = new RunResult();
             string root = job.Mode == Mode.Snapshot
                 ? Path.Combine(job.Dst, Logic.SnapshotName(now)) : job.Dst;
-            string bk = Path.Combine(job.Dst, "_neko退避", Logic.BackupStamp(now));
+            string bk = Path.Combine(job.Dst, Logic.BackupDir, Logic.BackupStamp(now));
             var log = new List<string>();
 
             for (int n = 0; n < acts.Count; n++)
@@ -149,7 +149,7 @@ namespace ObneNix
         {
             try
             {
-                string root = Path.Combine(dst, "_neko退避");
+                string root = Path.Combine(dst, Logic.BackupDir);
                 if (!Directory.Exists(root)) return null;
                 return Directory.GetDirectories(root)
                     .Where(d => File.Exists(Path.Combine(d, "_solsavik_log.txt")))
