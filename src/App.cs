@@ -46,7 +46,7 @@ namespace ObneNix {
 		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 		static extern bool GetVolumeInformation(string root, StringBuilder name, int nl, out uint serial, out uint maxc, out uint fl, StringBuilder fs, int fsl);
 
-		static void Trim() { try { GC.Collect(); SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); } catch { } }
+		static void Trim() { try { GC.Collect(); SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1); } catch { } }
 
 		// 設定は1枚の小さなファイル
 		public static string ConfPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools", "folder-sync.txt");
@@ -157,7 +157,7 @@ namespace ObneNix {
 		}
 
 		// 外付けドライブの識別。自動で写す先だけ測る
-		public static string Serial(string path) { try { var root = System.IO.Path.GetPathRoot(path); uint s, max, fl; return string.IsNullOrEmpty(root) || !GetVolumeInformation(root, new System.Text.StringBuilder(261), 261, out s, out max, out fl, new System.Text.StringBuilder(261), 261) ? "" : s.ToString("X8"); } catch { return ""; } }
+		public static string Serial(string path) { try { var root = Path.GetPathRoot(path); uint s, max, fl; return string.IsNullOrEmpty(root) || !GetVolumeInformation(root, new StringBuilder(261), 261, out s, out max, out fl, new StringBuilder(261), 261) ? "" : s.ToString("X8"); } catch { return ""; } }
 
 		void Busy(bool on, Button which) {
 			check.Text = on && which == check ? "■ 止める" : "① 調べる（何が変わるか）";
@@ -282,7 +282,7 @@ namespace ObneNix {
 			// 長いパスも扱えるようにする
 			AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
 			AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
-			try { SetProcessDpiAwarenessContext((IntPtr)(-4)); } catch { }
+			try { SetProcessDpiAwarenessContext(-4); } catch { }
 			Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
 			if (args.Length >= 2 && args[0] == "--selftest") return SelfTest.Run(args);
 			var win = new App();
